@@ -41,6 +41,9 @@ namespace IxneLix
             btnStartPreview = new Button();
             btnStopPreview = new Button();
             dataGridView = new DataGridView();
+            chkTopLight = new CheckBox();
+            chkBottomLight = new CheckBox();
+            chkLocateLight = new CheckBox();
             ((System.ComponentModel.ISupportInitialize)pictureBox1).BeginInit();
             ((System.ComponentModel.ISupportInitialize)dataGridView).BeginInit();
             SuspendLayout();
@@ -140,11 +143,50 @@ namespace IxneLix
             dataGridView.Size = new Size(585, 243);
             dataGridView.TabIndex = 9;
             // 
+            // chkTopLight
+            // 
+            chkTopLight.AutoSize = true;
+            chkTopLight.Location = new Point(558, 118);
+            chkTopLight.Name = "chkTopLight";
+            chkTopLight.Size = new Size(48, 16);
+            chkTopLight.TabIndex = 10;
+            chkTopLight.Tag = PrivivexReaderSDK.LightType.TopLight;
+            chkTopLight.Text = "顶光";
+            chkTopLight.UseVisualStyleBackColor = true;
+            chkTopLight.CheckedChanged += chkLight_CheckedChanged;
+            // 
+            // chkBottomLight
+            // 
+            chkBottomLight.AutoSize = true;
+            chkBottomLight.Location = new Point(634, 118);
+            chkBottomLight.Name = "chkBottomLight";
+            chkBottomLight.Size = new Size(48, 16);
+            chkBottomLight.TabIndex = 11;
+            chkBottomLight.Tag = PrivivexReaderSDK.LightType.BottomLight;
+            chkBottomLight.Text = "底光";
+            chkBottomLight.UseVisualStyleBackColor = true;
+            chkBottomLight.CheckedChanged += chkLight_CheckedChanged;
+            // 
+            // chkLocateLight
+            // 
+            chkLocateLight.AutoSize = true;
+            chkLocateLight.Location = new Point(710, 118);
+            chkLocateLight.Name = "chkLocateLight";
+            chkLocateLight.Size = new Size(72, 16);
+            chkLocateLight.TabIndex = 12;
+            chkLocateLight.Tag = PrivivexReaderSDK.LightType.LocateLight;
+            chkLocateLight.Text = "定位光源";
+            chkLocateLight.UseVisualStyleBackColor = true;
+            chkLocateLight.CheckedChanged += chkLight_CheckedChanged;
+            // 
             // Form1
             // 
             AutoScaleDimensions = new SizeF(6F, 12F);
             AutoScaleMode = AutoScaleMode.Font;
             ClientSize = new Size(1143, 530);
+            Controls.Add(chkLocateLight);
+            Controls.Add(chkBottomLight);
+            Controls.Add(chkTopLight);
             Controls.Add(dataGridView);
             Controls.Add(btnStopPreview);
             Controls.Add(btnStartPreview);
@@ -176,5 +218,8 @@ namespace IxneLix
         private Button btnStartPreview;
         private Button btnStopPreview;
         private DataGridView dataGridView;
+        private CheckBox chkTopLight;
+        private CheckBox chkBottomLight;
+        private CheckBox chkLocateLight;
     }
 }

@@ -41,6 +41,9 @@ namespace IxneLix
             btnTrigger.Enabled = false;
             btnStartPreview.Enabled = false;
             btnStopPreview.Enabled = false;
+            chkTopLight.Enabled = false;
+            chkBottomLight.Enabled = false;
+            chkLocateLight.Enabled = false;
             _decoder = new Decoder(pictureBox1);
             _readerHandle = PrivivexReaderSDK.privivex_reader_create();
 
@@ -98,6 +101,9 @@ namespace IxneLix
             btnDisconnect.Enabled = true;
             btnTrigger.Enabled = true;
             btnStartPreview.Enabled = true;
+            chkTopLight.Enabled = true;
+            chkBottomLight.Enabled = true;
+            chkLocateLight.Enabled = true;
         }
 
         private void DisconnectReader()
@@ -112,6 +118,9 @@ namespace IxneLix
             btnTrigger.Enabled = false;
             btnStartPreview.Enabled = false;
             btnStopPreview.Enabled = false;
+            chkTopLight.Enabled = false;
+            chkBottomLight.Enabled = false;
+            chkLocateLight.Enabled = false;
         }
 
         private void TriggerReading()
@@ -166,6 +175,7 @@ namespace IxneLix
             // The flag is set before Start so that the thread's first loop check sees true.
             _isPreviewRunning = true;
             _previewThread.Start();
+            _decoder.StartDecoding();
         }
 
         private void StopPreview()
@@ -242,7 +252,7 @@ namespace IxneLix
             // sizes share it.
             var resizedBitmap = ResizeImage(argbBitmap, pictureBox1.ClientSize.Width, pictureBox1.ClientSize.Height);
 
-            pictureBox1.Image = resizedBitmap;
+            _decoder.EnqueueFrame(resizedBitmap);
 
             // Queued on the UI thread without waiting. It captures results and decodeInfos.
             dataGridView.BeginInvoke(new Action(() =>
@@ -281,7 +291,9 @@ namespace IxneLix
             try
             {
                 var ptr = bmpData.Scan0;
-                Marshal.Copy(data, 0, ptr, data.Length); // 将灰度数据写入位图
+                // Bitmap rows are padded to a multiple of 4 bytes, so each row is copied at the stride.
+                for (var y = 0; y < height; y++)
+                    Marshal.Copy(data, y * width, ptr + y * bmpData.Stride, width); // 将灰度数据写入位图
             }
             finally
             {
@@ -384,6 +396,13 @@ namespace IxneLix
             btnConnect.Enabled = true;
         }
 
+        private void chkLight_CheckedChanged(object sender, EventArgs e)
+        {
+            var checkBox = (CheckBox)sender;
+            ControlLight((PrivivexReaderSDK.LightType)checkBox.Tag,
+                checkBox.Checked ? PrivivexReaderSDK.LightStatus.Open : PrivivexReaderSDK.LightStatus.Close);
+        }
+
         private void btnTrigger_Click(object sender, EventArgs e)
         {
             TriggerReading();
@@ -423,6 +442,8 @@ namespace IxneLix
             // Preview is stopped and the reader disconnected before the handle is destroyed last.
             StopPreview();
             DisconnectReader();
+            // No frame is on its way any more, so the decoder's thread is not waiting on this one.
+            _decoder.StopDecoding();
             PrivivexReaderSDK.privivex_reader_destroy(_readerHandle);
         }
     }

@@ -151,8 +151,7 @@ namespace WinformSdkDemo
                 // 交由 .NET 自动识别 JPEG / PNG 等格式
                 imageSave = new System.Drawing.Bitmap(new MemoryStream(imageBytes));
             }
-            // The file is always written to bitmap.bmp as BMP; outputPath is not used.
-            imageSave.Save("bitmap.bmp", System.Drawing.Imaging.ImageFormat.Bmp);
+            imageSave.Save(outputPath, System.Drawing.Imaging.ImageFormat.Jpeg);
         }
         /// <summary>
         /// 构建 8 位灰度 Bitmap（FORMAT_GRAYSCALE）
@@ -174,9 +173,9 @@ namespace WinformSdkDemo
             try
             {
                 IntPtr ptr = bmpData.Scan0;
-                // One contiguous copy assumes the stride equals width; rows are padded to a
-                // multiple of 4 bytes, so widths not divisible by 4 would shift rows.
-                System.Runtime.InteropServices.Marshal.Copy(data, 0, ptr, data.Length);
+                // Rows are padded to a multiple of 4 bytes, so each row is copied at the stride.
+                for (int y = 0; y < height; y++)
+                    System.Runtime.InteropServices.Marshal.Copy(data, y * width, ptr + y * bmpData.Stride, width);
             }
             finally
             {
