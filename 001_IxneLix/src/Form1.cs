@@ -442,7 +442,7 @@ namespace IxneLix
             // Preview is stopped and the reader disconnected before the handle is destroyed last.
             StopPreview();
             DisconnectReader();
-            // No frame is on its way any more, so the decoder's thread is not waiting on this one.
+            // Joined only once the preview is stopped and the reader disconnected, so no new frame comes.
             _decoder.StopDecoding();
             PrivivexReaderSDK.privivex_reader_destroy(_readerHandle);
         }
