@@ -35,12 +35,14 @@ namespace PrivivexReaderTests
                         driver.Form = new Form1();
                         driver.Form.Show();
                         test(driver);
-                        if (!driver.Form.IsDisposed) driver.Form.Close();
                     }
                 }
                 catch (Exception e)
                 {
                     failure = ExceptionDispatchInfo.Capture(e);
+                }
+                finally
+                {
                     if (driver.Form != null && !driver.Form.IsDisposed) driver.Form.Close();
                 }
             });
