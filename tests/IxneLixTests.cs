@@ -101,6 +101,7 @@ namespace PrivivexReaderTests
 
                 form.Click("btnTrigger");
                 form.WaitUntil(() => RowCount(form) == 2 && Picture(form) != picture, "the second frame");
+                Assert.Throws<ArgumentException>(() => picture.Width); // the frame it replaced is released
                 Assert.Equal(new[] { "LOT 2026-12 A", "PRIVIVEX-0002" }, new[] { Row(form, 0)[2], Row(form, 1)[2] }.OrderBy(c => c, StringComparer.Ordinal));
                 Assert.Equal(new[] { "1", "2" }, new[] { Row(form, 0)[0], Row(form, 1)[0] });
 
@@ -108,17 +109,26 @@ namespace PrivivexReaderTests
                 form.Click("btnStopPreview");
                 Assert.True(form.Enabled("btnStartPreview"));
                 Assert.False(form.Enabled("btnStopPreview"));
-                Assert.True(preview.Join(3000), "the preview thread did not end");
+                // Started again at once, while the stopped thread still waits on the reader.
+                form.Click("btnStartPreview");
+                Assert.False(preview.IsAlive, "the stopped preview thread runs beside the new one");
+                form.Click("btnStopPreview");
+                Assert.True(Thread(form, null, "_previewThread").Join(3000), "the preview thread did not end");
                 Assert.Empty(form.Messages);
             });
         }
 
-        [Fact]
-        public void Preview_DrawsAFrameWhoseWidthIsNotAMultipleOf4Upright()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void Preview_DrawsAGrayOrRgbFrameWhoseWidthIsNotAMultipleOf4Upright(bool rgb)
         {
             var images = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
-            File.Copy(Path.Combine(Samples, "03_width_117.pgm"), Path.Combine(images, "03_width_117.pgm"));
-            var frame = ReadPgm(Path.Combine(images, "03_width_117.pgm"), out var width, out var height);
+            var frame = ReadPgm(Path.Combine(Samples, "03_width_117.pgm"), out var width, out var height);
+            if (rgb)
+                WriteYellowPpm(Path.Combine(images, "03_width_117.ppm"), frame, width, height);
+            else
+                File.Copy(Path.Combine(Samples, "03_width_117.pgm"), Path.Combine(images, "03_width_117.pgm"));
             Readers("127.0.0.2", images);
             FormDriver.Run(form =>
             {
@@ -140,7 +150,7 @@ namespace PrivivexReaderTests
                     var shown = picture.GetPixel((int)((x + 0.5) * picture.Width / width), (int)((y + 0.5) * picture.Height / height));
                     if (shown.G - shown.R > 60) continue;
                     compared++;
-                    if (Math.Abs(shown.R - value) > 60) wrong++;
+                    if (Math.Abs(shown.R - value) > 60 || rgb && shown.B > 60) wrong++;
                 }
                 Assert.True(compared > width * height / 4, $"only {compared} pixels compared");
                 Assert.Equal(0, wrong);
@@ -157,6 +167,11 @@ namespace PrivivexReaderTests
             height = int.Parse(header[2]);
             return bytes.Skip(bytes.Length - width * height).ToArray();
         }
+
+        /// <summary>Writes the gray frame as an RGB PPM, yellow (v, v, 0) where the gray is v.</summary>
+        internal static void WriteYellowPpm(string path, byte[] gray, int width, int height) =>
+            File.WriteAllBytes(path, System.Text.Encoding.ASCII.GetBytes($"P6\n{width} {height}\n255\n")
+                .Concat(gray.SelectMany(v => new byte[] { v, v, 0 })).ToArray());
 
         [Fact]
         public void Lights_SwitchOnceConnected_AndReportWhenTheReaderIsGone()
@@ -216,14 +231,15 @@ namespace PrivivexReaderTests
                 form.Connect();
                 form.Click("btnStartPreview");
                 form.Click("btnTrigger");
-                form.WaitUntil(() => Picture(form) != null, "the frame");
+                // Not pumping, so the frame is on its way to the picture box when the window closes.
+                System.Threading.Thread.Sleep(500);
                 preview = Thread(form, null, "_previewThread");
                 decoder = Thread(form, "_decoder", "_decodeThread");
                 form.Form.Close();
                 Assert.True(form.Form.IsDisposed);
+                Assert.False(preview.IsAlive, "the preview thread outlived the reader's handle");
                 Assert.Empty(form.Messages);
             });
-            Assert.True(preview.Join(3000), "the preview thread did not end");
             Assert.False(decoder.IsAlive, "the decoder's thread did not end");
         }
     }

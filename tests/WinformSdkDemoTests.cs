@@ -9,7 +9,7 @@ namespace PrivivexReaderTests
     public class WinformSdkDemoTests
     {
         /// <summary>Runs the demo as a user does, typing the IP, in an empty working folder.</summary>
-        private static string RunDemo(string readers, string typedIp, out string folder)
+        private static string RunDemo(string readers, string typedIp, out string folder, string images = null)
         {
             folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
             var start = new ProcessStartInfo("mono", '"' + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "WinformSdkDemo.exe") + '"')
@@ -22,7 +22,7 @@ namespace PrivivexReaderTests
             };
             start.EnvironmentVariables["LANG"] = "C.UTF-8";
             start.EnvironmentVariables["PRIVIVEX_READERS"] = readers;
-            start.EnvironmentVariables["PRIVIVEX_READER_IMAGES"] = IxneLixTests.Samples;
+            start.EnvironmentVariables["PRIVIVEX_READER_IMAGES"] = images ?? IxneLixTests.Samples;
             using (var demo = Process.Start(start))
             {
                 demo.StandardInput.WriteLine(typedIp);
@@ -50,6 +50,20 @@ namespace PrivivexReaderTests
                 Assert.Equal(new Size(width, height), image.Size);
             }
             Directory.Delete(folder, true);
+
+            // The same frame sent as RGB, yellow where it is light.
+            var images = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
+            var frame = IxneLixTests.ReadPgm(Path.Combine(IxneLixTests.Samples, "01_one_qr.pgm"), out var frameWidth, out var frameHeight);
+            IxneLixTests.WriteYellowPpm(Path.Combine(images, "01_one_qr.ppm"), frame, frameWidth, frameHeight);
+            output = RunDemo("127.0.0.4", "127.0.0.4", out folder, images);
+            Assert.Contains("Content = PRIVIVEX-0001\n", output);
+            using (var image = new Bitmap(Path.Combine(folder, "image.jpg")))
+            {
+                var corner = image.GetPixel(2, 2);
+                Assert.True(corner.R > 200 && corner.G > 200 && corner.B < 80, corner.ToString());
+            }
+            Directory.Delete(folder, true);
+            Directory.Delete(images, true);
         }
 
         [Fact]

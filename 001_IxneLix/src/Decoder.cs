@@ -53,7 +53,14 @@ namespace IxneLix
                     {
                         var frame = _frameQueue.Dequeue();
                         // 在 UI 线程更新图像
-                        _pictureBox.Invoke(new Action(() => { _pictureBox.Image = frame; }));
+                        // Posted without waiting, so StopDecoding's Join on the UI thread can't deadlock.
+                        // The image it replaces is disposed.
+                        _pictureBox.BeginInvoke(new Action(() =>
+                        {
+                            var shown = _pictureBox.Image;
+                            _pictureBox.Image = frame;
+                            shown?.Dispose();
+                        }));
                     }
                 }
 

@@ -150,6 +150,10 @@ namespace IxneLix
         {
             if (_isPreviewRunning) return;
 
+            // The last preview's thread may still be inside its SDK wait of up to 1000 ms. It must end
+            // first, or it would see the flag set again and run beside the new one.
+            _previewThread?.Join();
+
             // A non-success status, including a timeout, just starts the next wait. An exception
             // shows a message from this worker thread and ends the loop.
             _previewThread = new Thread(() =>
@@ -214,9 +218,12 @@ namespace IxneLix
         private void UpdatePreview(PrivivexReaderSDK.DecodeInfos decodeInfos)
         {
             var imageInfo = decodeInfos.imageInfo;
-            // One byte per pixel: a 640 x 480 frame copies 307200 bytes. The same byte count is
-            // used for non-grayscale formats.
-            var bmpData = new byte[imageInfo.width * imageInfo.height];
+            // One byte per pixel, three for RGB and four for RGBA: a 640 x 480 grayscale frame copies
+            // 307200 bytes. The one-byte count is also used for the JPEG formats, whose length
+            // ImageInfo does not give.
+            var bytesPerPixel = imageInfo.format == PrivivexReaderSDK.ImageFormat.FORMAT_RGB ? 3
+                : imageInfo.format == PrivivexReaderSDK.ImageFormat.FORMAT_RGBA ? 4 : 1;
+            var bmpData = new byte[imageInfo.width * imageInfo.height * bytesPerPixel];
             Marshal.Copy(imageInfo.pixels, bmpData, 0, bmpData.Length);
             // After this only bmpData holds the pixels, because the native buffer is freed here.
             Marshal.FreeHGlobal(imageInfo.pixels);
@@ -224,6 +231,8 @@ namespace IxneLix
             Bitmap rawBitmap;
             if (imageInfo.format == PrivivexReaderSDK.ImageFormat.FORMAT_GRAYSCALE)
                 rawBitmap = Create8BitGrayscaleBitmap(bmpData, imageInfo.width, imageInfo.height);
+            else if (bytesPerPixel > 1)
+                rawBitmap = CreateColorBitmap(bmpData, imageInfo.width, imageInfo.height, bytesPerPixel);
             else
                 rawBitmap = new Bitmap(new System.IO.MemoryStream(bmpData));
 
@@ -237,6 +246,7 @@ namespace IxneLix
             {
                 graphics.DrawImage(rawBitmap, Point.Empty); // 将灰度图绘制到 ARGB 图像上
             }
+            rawBitmap.Dispose();
 
             for (var i = 0; i < results.Count; i++)
             {
@@ -251,6 +261,7 @@ namespace IxneLix
             // Stretched to the exact client size, so the aspect ratio is kept only if the two
             // sizes share it.
             var resizedBitmap = ResizeImage(argbBitmap, pictureBox1.ClientSize.Width, pictureBox1.ClientSize.Height);
+            argbBitmap.Dispose();
 
             _decoder.EnqueueFrame(resizedBitmap);
 
@@ -303,6 +314,40 @@ namespace IxneLix
             return bitmap;
         }
 
+        private Bitmap CreateColorBitmap(byte[] data, int width, int height, int bytesPerPixel)
+        {
+            // The fourth byte of an RGBA pixel is not drawn.
+            var bitmap = new Bitmap(width, height, bytesPerPixel == 3
+                ? System.Drawing.Imaging.PixelFormat.Format24bppRgb
+                : System.Drawing.Imaging.PixelFormat.Format32bppRgb);
+            var bmpData = bitmap.LockBits(
+                new Rectangle(0, 0, width, height),
+                System.Drawing.Imaging.ImageLockMode.WriteOnly,
+                bitmap.PixelFormat);
+
+            try
+            {
+                // GDI+ keeps a pixel as B, G, R, so red and blue change places; rows go at the stride.
+                var row = new byte[width * bytesPerPixel];
+                for (var y = 0; y < height; y++)
+                {
+                    Array.Copy(data, y * row.Length, row, 0, row.Length);
+                    for (var x = 0; x < row.Length; x += bytesPerPixel)
+                    {
+                        row[x] = data[y * row.Length + x + 2];
+                        row[x + 2] = data[y * row.Length + x];
+                    }
+                    Marshal.Copy(row, 0, bmpData.Scan0 + y * bmpData.Stride, row.Length);
+                }
+            }
+            finally
+            {
+                bitmap.UnlockBits(bmpData);
+            }
+
+            return bitmap;
+        }
+
         /// <summary>
         ///     功能：在码区域中心绘制文字
         /// </summary>
@@ -327,15 +372,16 @@ namespace IxneLix
             var centerPoint = new PointF((location[0].X + location[2].X) / 2, (location[0].Y + location[2].Y) / 2);
 
             // 设置字体样式
-            var font = new Font("Arial", 24, FontStyle.Bold);
-            var brush = new SolidBrush(Color.FromArgb(255, 0, 255, 0));
-            var stringFormat = new StringFormat
+            using (var font = new Font("Arial", 24, FontStyle.Bold))
+            using (var brush = new SolidBrush(Color.FromArgb(255, 0, 255, 0)))
+            using (var stringFormat = new StringFormat
+                   {
+                       Alignment = StringAlignment.Center,
+                       LineAlignment = StringAlignment.Center
+                   })
             {
-                Alignment = StringAlignment.Center,
-                LineAlignment = StringAlignment.Center
-            };
-
-            g.DrawString(word, font, brush, centerPoint, stringFormat);
+                g.DrawString(word, font, brush, centerPoint, stringFormat);
+            }
         }
 
         private void DrawLines(Graphics g, PrivivexReaderSDK.Corner corner, Color color, int thickness)
@@ -350,8 +396,10 @@ namespace IxneLix
                 location[i].Y = (float)corner.points[i].y;
             }
 
-            var pen = new Pen(color, thickness);
-            g.DrawPolygon(pen, location);
+            using (var pen = new Pen(color, thickness))
+            {
+                g.DrawPolygon(pen, location);
+            }
         }
 
         private Bitmap ResizeImage(Bitmap original, int newWidth, int newHeight)
@@ -442,7 +490,10 @@ namespace IxneLix
             // Preview is stopped and the reader disconnected before the handle is destroyed last.
             StopPreview();
             DisconnectReader();
-            // Joined only once the preview is stopped and the reader disconnected, so no new frame comes.
+            // The preview thread may still be inside its SDK wait of up to 1000 ms; it must be out
+            // before the handle is destroyed.
+            _previewThread?.Join();
+            // Joined only once the preview thread has ended, so no new frame comes.
             _decoder.StopDecoding();
             PrivivexReaderSDK.privivex_reader_destroy(_readerHandle);
         }

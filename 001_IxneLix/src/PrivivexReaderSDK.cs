@@ -58,8 +58,8 @@ namespace IxneLix
         {
             /// <summary>
             /// Values run from 0 in declaration order and must match the native numbering.
-            /// UpdatePreview decodes only FORMAT_GRAYSCALE as raw pixels and hands any other value
-            /// to Bitmap as encoded image data.
+            /// UpdatePreview takes FORMAT_GRAYSCALE, FORMAT_RGB and FORMAT_RGBA as raw pixels and
+            /// hands any other value to Bitmap as encoded image data.
             /// </summary>
             FORMAT_GRAYSCALE = 0,
             FORMAT_RGB,
@@ -173,7 +173,8 @@ namespace IxneLix
         public struct ImageInfo
         {
             /// <summary>
-            /// UpdatePreview reads width * height bytes from pixels, one byte per pixel.
+            /// UpdatePreview reads width * height pixels from pixels, of one byte each, three for
+            /// FORMAT_RGB or four for FORMAT_RGBA.
             /// </summary>
             public int width;
             public int height;

@@ -82,6 +82,10 @@ namespace WinformSdkDemo
                         SaveAsBitmap(decodeInfo.imageInfo, "image.jpg");
                         Console.WriteLine($"status ={readerStatus}");
                     }
+                    else
+                    {
+                        Console.WriteLine($"status ={readerStatus}");
+                    }
 
                 }
                 else
@@ -133,9 +137,12 @@ namespace WinformSdkDemo
         #endregion
         static void SaveAsBitmap(PrivivexReaderSDK.ImageInfo imageData, string outputPath)
         {
-            // Copies width * height bytes, one per pixel, e.g. 640 * 480 = 307200; for encoded
-            // formats this same length is what gets handed to the decoder.
-            byte[] imageBytes = new byte[imageData.width * imageData.height];
+            // Copies width * height pixels of one byte, e.g. 640 * 480 = 307200, or of three for RGB
+            // and four for RGBA; the JPEG formats get the one-byte length, as ImageInfo does not
+            // give theirs.
+            int bytesPerPixel = imageData.format == PrivivexReaderSDK.ImageFormat.FORMAT_RGB ? 3
+                : imageData.format == PrivivexReaderSDK.ImageFormat.FORMAT_RGBA ? 4 : 1;
+            byte[] imageBytes = new byte[imageData.width * imageData.height * bytesPerPixel];
             Marshal.Copy(imageData.pixels, imageBytes, 0, imageBytes.Length);
             // The native buffer is released straight after copying, so imageData.pixels must not
             // be used again.
@@ -146,12 +153,18 @@ namespace WinformSdkDemo
                 // 原始灰度图（8 bits per pixel）
                 imageSave = Create8BitGrayscaleBitmap(imageBytes, imageData.width, imageData.height);
             }
+            else if (bytesPerPixel > 1)
+            {
+                // 原始 RGB / RGBA 像素
+                imageSave = CreateColorBitmap(imageBytes, imageData.width, imageData.height, bytesPerPixel);
+            }
             else
             {
                 // 交由 .NET 自动识别 JPEG / PNG 等格式
                 imageSave = new System.Drawing.Bitmap(new MemoryStream(imageBytes));
             }
             imageSave.Save(outputPath, System.Drawing.Imaging.ImageFormat.Jpeg);
+            imageSave.Dispose();
         }
         /// <summary>
         /// 构建 8 位灰度 Bitmap（FORMAT_GRAYSCALE）
@@ -176,6 +189,37 @@ namespace WinformSdkDemo
                 // Rows are padded to a multiple of 4 bytes, so each row is copied at the stride.
                 for (int y = 0; y < height; y++)
                     System.Runtime.InteropServices.Marshal.Copy(data, y * width, ptr + y * bmpData.Stride, width);
+            }
+            finally
+            {
+                image.UnlockBits(bmpData);
+            }
+            return image;
+        }
+        /// <summary>
+        /// 构建 24 / 32 位 Bitmap（FORMAT_RGB / FORMAT_RGBA），RGBA 的第四个字节不用
+        /// </summary>
+        static System.Drawing.Bitmap CreateColorBitmap(byte[] data, int width, int height, int bytesPerPixel)
+        {
+            System.Drawing.Bitmap image = new System.Drawing.Bitmap(width, height, bytesPerPixel == 3
+                ? System.Drawing.Imaging.PixelFormat.Format24bppRgb
+                : System.Drawing.Imaging.PixelFormat.Format32bppRgb);
+            var rect = new System.Drawing.Rectangle(0, 0, width, height);
+            var bmpData = image.LockBits(rect, System.Drawing.Imaging.ImageLockMode.WriteOnly, image.PixelFormat);
+            try
+            {
+                // GDI+ keeps a pixel as B, G, R, so red and blue change places; rows go at the stride.
+                byte[] row = new byte[width * bytesPerPixel];
+                for (int y = 0; y < height; y++)
+                {
+                    Array.Copy(data, y * row.Length, row, 0, row.Length);
+                    for (int x = 0; x < row.Length; x += bytesPerPixel)
+                    {
+                        row[x] = data[y * row.Length + x + 2];
+                        row[x + 2] = data[y * row.Length + x];
+                    }
+                    Marshal.Copy(row, 0, bmpData.Scan0 + y * bmpData.Stride, row.Length);
+                }
             }
             finally
             {

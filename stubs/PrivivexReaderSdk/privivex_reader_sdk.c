@@ -4,9 +4,9 @@
  *
  * - Readers found by a search: the addresses in PRIVIVEX_READERS (comma-separated), 127.0.0.1
  *   when unset. Connecting succeeds only for one of them; nothing goes over the network.
- * - The camera: the 8-bit binary PGM (P5) images in the folder PRIVIVEX_READER_IMAGES, in name
- *   order, one image per trigger, starting over after the last. Every barcode in the image is
- *   decoded with zbar.
+ * - The camera: the 8-bit binary PGM (P5) and PPM (P6) images in the folder PRIVIVEX_READER_IMAGES,
+ *   in name order, one image per trigger, starting over after the last. A PGM is handed on as
+ *   FORMAT_GRAYSCALE, a PPM as FORMAT_RGB. Every barcode in the image is decoded with zbar.
  * - Lights: each switch is printed as one line to stderr.
  *
  * Structs and status codes match PrivivexReaderSDK.cs; memory handed to the programs comes from
@@ -38,7 +38,7 @@ typedef struct {
 typedef struct {
     int width;
     int height;
-    int format; /* 0 = FORMAT_GRAYSCALE */
+    int format; /* 0 = FORMAT_GRAYSCALE, 1 = FORMAT_RGB */
     unsigned char *pixels;
 } ImageInfo;
 
@@ -155,7 +155,7 @@ ReaderStatus privivex_reader_control_light(Reader *r, int type, int status)
 static int pgm_name(const struct dirent *e)
 {
     size_t n = strlen(e->d_name);
-    return n > 4 && strcmp(e->d_name + n - 4, ".pgm") == 0;
+    return n > 4 && (strcmp(e->d_name + n - 4, ".pgm") == 0 || strcmp(e->d_name + n - 4, ".ppm") == 0);
 }
 
 static int skip_space_and_comments(FILE *f)
@@ -172,20 +172,20 @@ static int skip_space_and_comments(FILE *f)
     return 0;
 }
 
-/* Reads an 8-bit binary PGM into a malloc'd buffer of width * height bytes. */
-static unsigned char *read_pgm(const char *path, int *width, int *height)
+/* Reads an 8-bit binary PGM or PPM into a malloc'd buffer of width * height * channels bytes. */
+static unsigned char *read_pgm(const char *path, int *width, int *height, int *channels)
 {
     FILE *f = fopen(path, "rb");
     if (!f) return NULL;
     unsigned char *pixels = NULL;
     int maxval;
     char magic[3] = { 0 };
-    if (fread(magic, 1, 2, f) == 2 && strcmp(magic, "P5") == 0
+    if (fread(magic, 1, 2, f) == 2 && (*channels = strcmp(magic, "P5") == 0 ? 1 : strcmp(magic, "P6") == 0 ? 3 : 0)
         && skip_space_and_comments(f) && fscanf(f, "%d", width) == 1
         && skip_space_and_comments(f) && fscanf(f, "%d", height) == 1
         && skip_space_and_comments(f) && fscanf(f, "%d", &maxval) == 1
         && maxval > 0 && maxval < 256 && *width > 0 && *height > 0 && fgetc(f) != EOF) {
-        size_t size = (size_t)*width * *height;
+        size_t size = (size_t)*width * *height * *channels;
         pixels = malloc(size);
         if (pixels && fread(pixels, 1, size, f) != size) {
             free(pixels);
@@ -197,7 +197,7 @@ static unsigned char *read_pgm(const char *path, int *width, int *height)
 }
 
 /* Takes the next image of PRIVIVEX_READER_IMAGES, or NULL when there is none. */
-static unsigned char *next_image(unsigned frame, int *width, int *height)
+static unsigned char *next_image(unsigned frame, int *width, int *height, int *channels)
 {
     const char *dir = getenv("PRIVIVEX_READER_IMAGES");
     struct dirent **names;
@@ -207,7 +207,7 @@ static unsigned char *next_image(unsigned frame, int *width, int *height)
     snprintf(path, sizeof path, "%s/%s", dir, names[frame % n]->d_name);
     for (int i = 0; i < n; i++) free(names[i]);
     free(names);
-    return read_pgm(path, width, height);
+    return read_pgm(path, width, height, channels);
 }
 
 static void decode(unsigned char *pixels, int width, int height, DecodeInfos *result)
@@ -272,16 +272,22 @@ ReaderStatus privivex_reader_get_barcode_data(Reader *r, DecodeInfos *result, in
     if (status != Success) return status;
 
     double start = now_ms();
-    int width, height;
-    unsigned char *pixels = next_image(frame, &width, &height);
+    int width, height, channels;
+    unsigned char *pixels = next_image(frame, &width, &height, &channels);
     if (!pixels) return ReadFailed;
     double read = now_ms();
     memset(result, 0, sizeof *result);
-    decode(pixels, width, height, result);
+    /* zbar reads gray: an RGB image is decoded from its luma. */
+    unsigned char *gray = pixels;
+    if (channels == 3 && (gray = malloc((size_t)width * height)))
+        for (size_t i = 0; i < (size_t)width * height; i++)
+            gray[i] = (299 * pixels[3 * i] + 587 * pixels[3 * i + 1] + 114 * pixels[3 * i + 2]) / 1000;
+    if (gray) decode(gray, width, height, result);
+    if (gray != pixels) free(gray);
     result->bResult = result->size > 0;
     result->decodeTime = (int)(now_ms() - read + 0.5);
     result->readTime = (int)(read - start + 0.5);
-    result->imageInfo = (ImageInfo){ width, height, 0, pixels };
+    result->imageInfo = (ImageInfo){ width, height, channels == 3, pixels };
     return Success;
 }
 
