@@ -37,6 +37,7 @@ namespace PrivivexReaderTests
         [Fact]
         public void DemoRun_PrintsTheCodesOfTheFrameAndSavesItAsJpeg()
         {
+            var frame = IxneLixTests.ReadPgm(Path.Combine(IxneLixTests.Samples, "01_one_qr.pgm"), out var width, out var height);
             var output = RunDemo("127.0.0.4,127.0.0.5", "127.0.0.5", out var folder);
             Assert.Contains("  IP [2]: 127.0.0.5", output);
             Assert.Contains("成功连接到读码器：127.0.0.5", output);
@@ -46,15 +47,13 @@ namespace PrivivexReaderTests
             using (var image = Image.FromFile(Path.Combine(folder, "image.jpg")))
             {
                 Assert.Equal(System.Drawing.Imaging.ImageFormat.Jpeg.Guid, image.RawFormat.Guid);
-                IxneLixTests.ReadPgm(Path.Combine(IxneLixTests.Samples, "01_one_qr.pgm"), out var width, out var height);
                 Assert.Equal(new Size(width, height), image.Size);
             }
             Directory.Delete(folder, true);
 
             // The same frame sent as RGB, yellow where it is light.
             var images = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
-            var frame = IxneLixTests.ReadPgm(Path.Combine(IxneLixTests.Samples, "01_one_qr.pgm"), out var frameWidth, out var frameHeight);
-            IxneLixTests.WriteYellowPpm(Path.Combine(images, "01_one_qr.ppm"), frame, frameWidth, frameHeight);
+            IxneLixTests.WriteYellowPpm(Path.Combine(images, "01_one_qr.ppm"), frame, width, height);
             output = RunDemo("127.0.0.4", "127.0.0.4", out folder, images);
             Assert.Contains("Content = PRIVIVEX-0001\n", output);
             using (var image = new Bitmap(Path.Combine(folder, "image.jpg")))
