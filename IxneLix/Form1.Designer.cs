@@ -32,7 +32,7 @@ namespace IxneLix
         private void InitializeComponent()
         {
             pictureBox1 = new PictureBox();
-            button1 = new Button();
+            btnSearch = new Button();
             cboIPs = new ComboBox();
             label1 = new Label();
             btnConnect = new Button();
@@ -57,15 +57,15 @@ namespace IxneLix
             pictureBox1.TabIndex = 0;
             pictureBox1.TabStop = false;
             // 
-            // button1
+            // btnSearch
             // 
-            button1.Location = new Point(866, 25);
-            button1.Name = "button1";
-            button1.Size = new Size(115, 23);
-            button1.TabIndex = 1;
-            button1.Text = "搜索IP";
-            button1.UseVisualStyleBackColor = true;
-            button1.Click += button1_Click;
+            btnSearch.Location = new Point(866, 25);
+            btnSearch.Name = "btnSearch";
+            btnSearch.Size = new Size(115, 23);
+            btnSearch.TabIndex = 1;
+            btnSearch.Text = "搜索IP";
+            btnSearch.UseVisualStyleBackColor = true;
+            btnSearch.Click += btnSearch_Click;
             // 
             // cboIPs
             // 
@@ -195,7 +195,7 @@ namespace IxneLix
             Controls.Add(btnConnect);
             Controls.Add(label1);
             Controls.Add(cboIPs);
-            Controls.Add(button1);
+            Controls.Add(btnSearch);
             Controls.Add(pictureBox1);
             Name = "Form1";
             Text = "Form1";
@@ -209,7 +209,7 @@ namespace IxneLix
         #endregion
 
         private PictureBox pictureBox1;
-        private Button button1;
+        private Button btnSearch;
         private ComboBox cboIPs;
         private Label label1;
         private Button btnConnect;

@@ -414,7 +414,7 @@ namespace IxneLix
             return resized;
         }
 
-        private void button1_Click(object sender, EventArgs e)
+        private void btnSearch_Click(object sender, EventArgs e)
         {
             cboIPs.Items.Clear();
             var ips = PrivivexReaderSDK.privivex_reader_search_readers(_readerHandle, out var outCount);

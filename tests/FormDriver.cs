@@ -72,7 +72,7 @@ namespace PrivivexReaderTests
             Assert.True(condition(), "timed out waiting until " + what);
         }
 
-        public void Search() => Click("button1");
+        public void Search() => Click("btnSearch");
 
         public void Connect()
         {
