@@ -47,7 +47,7 @@ namespace IxneLix
             _decoder = new Decoder(pictureBox1);
             _readerHandle = PrivivexReaderSDK.privivex_reader_create();
 
-            if (_readerHandle.ToInt64() == 0)
+            if (_readerHandle == IntPtr.Zero)
             {
                 MessageBox.Show("创建SDK句柄失败");
                 return;
@@ -108,7 +108,7 @@ namespace IxneLix
 
         private void DisconnectReader()
         {
-            if (_readerHandle.ToInt64() == 0) return;
+            if (_readerHandle == IntPtr.Zero) return;
 
             PrivivexReaderSDK.privivex_reader_disconnect(_readerHandle);
             // StopPreview only clears the flag. It does not wait for the preview thread.
@@ -125,7 +125,7 @@ namespace IxneLix
 
         private void TriggerReading()
         {
-            if (_readerHandle.ToInt64() == 0)
+            if (_readerHandle == IntPtr.Zero)
             {
                 return;
             }
@@ -136,7 +136,7 @@ namespace IxneLix
 
         private void ControlLight(PrivivexReaderSDK.LightType lightType, PrivivexReaderSDK.LightStatus status)
         {
-            if (_readerHandle.ToInt64() == 0)
+            if (_readerHandle == IntPtr.Zero)
             {
                 return;
             }
@@ -418,7 +418,7 @@ namespace IxneLix
         {
             cboIPs.Items.Clear();
             var ips = PrivivexReaderSDK.privivex_reader_search_readers(_readerHandle, out var outCount);
-            if (ips.ToInt64() == 0 || outCount <= 0)
+            if (ips == IntPtr.Zero || outCount <= 0)
             {
                 MessageBox.Show("未找到读码器");
                 return;
