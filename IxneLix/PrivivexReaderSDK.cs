@@ -12,45 +12,45 @@ namespace IxneLix
         private const string dllName = "PrivivexReaderSdk.dll";
 
         // 初始化读码器句柄
-        [DllImport("PrivivexReaderSdk.dll", CallingConvention = CallingConvention.Cdecl)]
+        [DllImport(dllName, CallingConvention = CallingConvention.Cdecl)]
         public static extern IntPtr privivex_reader_create();
 
         // 搜索读码器
-        [DllImport("PrivivexReaderSdk.dll", CallingConvention = CallingConvention.Cdecl)]
+        [DllImport(dllName, CallingConvention = CallingConvention.Cdecl)]
         public static extern IntPtr privivex_reader_search_readers(IntPtr handle, out int outCount);
 
         // 释放 privivex_reader_search_readers 分配的资源
-        [DllImport("PrivivexReaderSdk.dll", CallingConvention = CallingConvention.Cdecl)]
+        [DllImport(dllName, CallingConvention = CallingConvention.Cdecl)]
         public static extern void privivex_reader_release_readers(IntPtr ips, int outCount);
 
         // 连接读码器
-        [DllImport("PrivivexReaderSdk.dll", CallingConvention = CallingConvention.Cdecl)]
+        [DllImport(dllName, CallingConvention = CallingConvention.Cdecl)]
         public static extern ReaderStatus privivex_reader_connect(IntPtr handle, string ip);
 
         // 判断是否连接
-        [DllImport("PrivivexReaderSdk.dll", CallingConvention = CallingConvention.Cdecl)]
+        [DllImport(dllName, CallingConvention = CallingConvention.Cdecl)]
         public static extern int privivex_reader_is_connected(IntPtr handle);
 
         // 软触发读码器
-        [DllImport("PrivivexReaderSdk.dll", CallingConvention = CallingConvention.Cdecl)]
+        [DllImport(dllName, CallingConvention = CallingConvention.Cdecl)]
         public static extern ReaderStatus privivex_reader_trigger(IntPtr handle);
 
         // 控制读码器的光源 0-顶光 1-底光 2-定位光源
-        [DllImport("PrivivexReaderSdk.dll", CallingConvention = CallingConvention.Cdecl)]
+        [DllImport(dllName, CallingConvention = CallingConvention.Cdecl)]
         public static extern ReaderStatus privivex_reader_control_light(IntPtr handle, LightType type,
             LightStatus status);
 
         // 获取Barcode
-        [DllImport("PrivivexReaderSdk.dll", CallingConvention = CallingConvention.Cdecl)]
+        [DllImport(dllName, CallingConvention = CallingConvention.Cdecl)]
         public static extern ReaderStatus privivex_reader_get_barcode_data(IntPtr handle, ref DecodeInfos result,
             int timeoutMs);
 
         // 断开连接
-        [DllImport("PrivivexReaderSdk.dll", CallingConvention = CallingConvention.Cdecl)]
+        [DllImport(dllName, CallingConvention = CallingConvention.Cdecl)]
         public static extern int privivex_reader_disconnect(IntPtr handle);
 
         // 释放句柄
-        [DllImport("PrivivexReaderSdk.dll", CallingConvention = CallingConvention.Cdecl)]
+        [DllImport(dllName, CallingConvention = CallingConvention.Cdecl)]
         public static extern void privivex_reader_destroy(IntPtr handle);
 
         // 图像格式枚举
