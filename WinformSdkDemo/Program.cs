@@ -22,10 +22,7 @@ namespace WinformSdkDemo
             }
             Console.WriteLine("SDK 句柄创建成功。");
 
-            IntPtr ips = IntPtr.Zero;
-            int outCount = 0;
-
-            ips = PrivivexReaderSDK.privivex_reader_search_readers(reader, out outCount);
+            IntPtr ips = PrivivexReaderSDK.privivex_reader_search_readers(reader, out int outCount);
             // Either check alone is enough to skip reading, because the loop below would
             // dereference ips.
             if (outCount <= 0 || ips == IntPtr.Zero)
@@ -147,7 +144,7 @@ namespace WinformSdkDemo
             // The native buffer is released straight after copying, so imageData.pixels must not
             // be used again.
             Marshal.FreeHGlobal(imageData.pixels);
-            System.Drawing.Bitmap imageSave=null;
+            System.Drawing.Bitmap imageSave;
             if (imageData.format == PrivivexReaderSDK.ImageFormat.FORMAT_GRAYSCALE)
             {
                 // 原始灰度图（8 bits per pixel）
