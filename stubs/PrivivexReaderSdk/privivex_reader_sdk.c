@@ -152,7 +152,7 @@ ReaderStatus privivex_reader_control_light(Reader *r, int type, int status)
     return Success;
 }
 
-static int pgm_name(const struct dirent *e)
+static int netpbm_name(const struct dirent *e)
 {
     size_t n = strlen(e->d_name);
     return n > 4 && (strcmp(e->d_name + n - 4, ".pgm") == 0 || strcmp(e->d_name + n - 4, ".ppm") == 0);
@@ -173,7 +173,7 @@ static int skip_space_and_comments(FILE *f)
 }
 
 /* Reads an 8-bit binary PGM or PPM into a malloc'd buffer of width * height * channels bytes. */
-static unsigned char *read_pgm(const char *path, int *width, int *height, int *channels)
+static unsigned char *read_netpbm(const char *path, int *width, int *height, int *channels)
 {
     FILE *f = fopen(path, "rb");
     if (!f) return NULL;
@@ -201,13 +201,13 @@ static unsigned char *next_image(unsigned frame, int *width, int *height, int *c
 {
     const char *dir = getenv("PRIVIVEX_READER_IMAGES");
     struct dirent **names;
-    int n = dir ? scandir(dir, &names, pgm_name, alphasort) : -1;
+    int n = dir ? scandir(dir, &names, netpbm_name, alphasort) : -1;
     if (n <= 0) return NULL;
     char path[4096];
     snprintf(path, sizeof path, "%s/%s", dir, names[frame % n]->d_name);
     for (int i = 0; i < n; i++) free(names[i]);
     free(names);
-    return read_pgm(path, width, height, channels);
+    return read_netpbm(path, width, height, channels);
 }
 
 static void decode(unsigned char *pixels, int width, int height, DecodeInfos *result)
