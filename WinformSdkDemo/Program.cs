@@ -77,12 +77,8 @@ namespace WinformSdkDemo
 
                         //处理图像
                         SaveAsBitmap(decodeInfo.imageInfo, "image.jpg");
-                        Console.WriteLine($"status ={readerStatus}");
                     }
-                    else
-                    {
-                        Console.WriteLine($"status ={readerStatus}");
-                    }
+                    Console.WriteLine($"status ={readerStatus}");
 
                 }
                 else
